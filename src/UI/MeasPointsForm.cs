@@ -674,7 +674,7 @@ namespace MeasPoints.UI
                 _previewService.Clear();
                 // Only the top-face pick selects faces; adding, Z-plane and edit picks all work
                 // with points on surfaces.
-                _pickService.Start(purpose == PickPurpose.PresetTop ? PickMode.SimpleFace : PickMode.SimplePoint);
+                _pickService.Start(purpose == PickPurpose.PresetTop ? PickMode.Face : PickMode.PointOnFace);
                 Button btn;
                 switch (purpose)
                 {
