@@ -1,12 +1,12 @@
 /*
  * Distance of a model point from the part: the smallest GeomServices distance over all faces, read
- * with their boxes once in the constructor (inside RunInContext, like every Distance call). Faces
- * are queried by box distance until the next box is no nearer than the best distance found.
+ * with their boxes once in the constructor through SurfaceService.CollectFaces (inside RunInContext,
+ * like every Distance call). Faces are queried by box distance until the next box is no nearer
+ * than the best distance found.
  */
 using System;
 using System.Collections.Generic;
 using ApiShell;
-using interop.CimBaseAPI;
 using interop.CimServicesAPI;
 using MeasPoints.Model;
 
@@ -16,30 +16,14 @@ namespace MeasPoints.Cimatron
     internal sealed class PartDistanceField : IDistanceField
     {
         private readonly IGeomServices _geomServices;
-        private readonly List<ICimEntity> _faces = new List<ICimEntity>();
+        private readonly List<ICimEntity> _faces;
         // skříňka plochy _faces[i]; null = nelze načíst (plocha se prověří vždy)
-        private readonly List<Box3> _boxes = new List<Box3>();
+        private readonly List<Box3> _boxes;
 
         public PartDistanceField(GeomData geom, IGeomServices geomServices)
         {
             _geomServices = geomServices;
-            foreach (ICimEntity face in geom.GetEntitiesListByFilter((EntityEnumType)EType.Face))
-            {
-                Box3 box = null;
-                try
-                {
-                    double[] raw = geom.GetEntity_Box_Param(face);
-                    if (raw != null && raw.Length >= 6 && raw[0] <= raw[3] && raw[1] <= raw[4] && raw[2] <= raw[5])
-                    {
-                        box = new Box3(Vec3.FromArray(raw, 0), Vec3.FromArray(raw, 3));
-                    }
-                }
-                catch
-                {
-                }
-                _faces.Add(face);
-                _boxes.Add(box);
-            }
+            SurfaceService.CollectFaces(geom, out _faces, out _boxes);
         }
 
         public int FaceCount
@@ -54,7 +38,7 @@ namespace MeasPoints.Cimatron
             var candidates = new List<KeyValuePair<double, int>>(_faces.Count);
             for (int i = 0; i < _faces.Count; i++)
             {
-                candidates.Add(new KeyValuePair<double, int>(BoxDistance(_boxes[i], p), i));
+                candidates.Add(new KeyValuePair<double, int>(SurfaceService.BoxDistance(_boxes[i], p), i));
             }
             candidates.Sort(delegate(KeyValuePair<double, int> a, KeyValuePair<double, int> b) { return a.Key.CompareTo(b.Key); });
 
@@ -70,19 +54,6 @@ namespace MeasPoints.Cimatron
                 distance = Math.Min(distance, _geomServices.GetEntityPointDistance(_faces[candidate.Value], pArr, out pd));
             }
             return distance;
-        }
-
-        // vzdálenost bodu od skříňky (0 uvnitř a bez skříňky)
-        private static double BoxDistance(Box3 b, Vec3 p)
-        {
-            if (b == null)
-            {
-                return 0.0;
-            }
-            double dx = Math.Max(Math.Max(b.Min.X - p.X, 0.0), p.X - b.Max.X);
-            double dy = Math.Max(Math.Max(b.Min.Y - p.Y, 0.0), p.Y - b.Max.Y);
-            double dz = Math.Max(Math.Max(b.Min.Z - p.Z, 0.0), p.Z - b.Max.Z);
-            return Math.Sqrt(dx * dx + dy * dy + dz * dz);
         }
     }
 }

@@ -257,7 +257,7 @@ namespace MeasPoints.Cimatron
         /// any axis. Otherwise, or when the call throws, null is stored; the face is still listed,
         /// and BoxDistance treats it as distance 0.
         /// </summary>
-        private static void CollectFaces(GeomData geom,
+        internal static void CollectFaces(GeomData geom,
                                          out List<ICimEntity> faces, out List<Box3> boxes)
         {
             faces = new List<ICimEntity>();
@@ -291,7 +291,7 @@ namespace MeasPoints.Cimatron
         private const double ContactSearchWindow = 5.0;
 
         // Vzdálenost bodu od skříňky plochy; plocha bez skříňky má 0, prověří se tedy vždy
-        private static double BoxDistance(Box3 b, Vec3 p)
+        internal static double BoxDistance(Box3 b, Vec3 p)
         {
             if (b == null)
             {
