@@ -22,27 +22,27 @@ namespace MeasPoints.Tests
         [Fact]
         public void UcsAndBoxConvertThroughARotatedFrame()
         {
-            Expect.Near(new Vec3(5, -10, 10), Zakladni.ToLocalPoint(new Vec3(60, 35, 50)));
-            Expect.Near(new Vec3(0, 1, 0), Zakladni.ToLocalVector(new Vec3(-1, 0, 0)));
+            VecAssert.Near(new Vec3(5, -10, 10), Zakladni.ToLocalPoint(new Vec3(60, 35, 50)));
+            VecAssert.Near(new Vec3(0, 1, 0), Zakladni.ToLocalVector(new Vec3(-1, 0, 0)));
             var tilted = new UcsFrame("T", new Vec3(1, 2, 3), new Vec3(0.6, 0.8, 0), new Vec3(-0.8, 0.6, 0), new Vec3(0, 0, 1));
             var p = new Vec3(7, -4, 9.5);
-            Expect.Near(p, tilted.ToModelPoint(tilted.ToLocalPoint(p)));
-            Expect.Near(p, tilted.ToModelVector(tilted.ToLocalVector(p)));
+            VecAssert.Near(p, tilted.ToModelPoint(tilted.ToLocalPoint(p)));
+            VecAssert.Near(p, tilted.ToModelVector(tilted.ToLocalVector(p)));
 
             // The plate (model 20..80 x 15..45 x 40..50) seen from Zakladni.
             Box3 plate = new Box3(new Vec3(20, 15, 40), new Vec3(80, 45, 50)).ToLocal(Zakladni);
-            Expect.Near(Top.Min, plate.Min);
-            Expect.Near(Top.Max, plate.Max);
+            VecAssert.Near(Top.Min, plate.Min);
+            VecAssert.Near(Top.Max, plate.Max);
         }
 
         [Fact]
         public void PathRunsAlongTheUnitNormalUpToTheClearance()
         {
             ProbePath path = PathCalculator.Compute(new Vec3(1, 2, 3), new Vec3(3, 0, 4), 1.5, 2, 20);
-            Expect.Near(new Vec3(1, 2, 3), path.Contact);
-            Expect.Near(new Vec3(1.9, 2, 4.2), path.BallCenter);
-            Expect.Near(new Vec3(3.1, 2, 5.8), path.Approach);
-            Expect.Near(new Vec3(3.1, 2, 20), path.Clearance);
+            VecAssert.Near(new Vec3(1, 2, 3), path.Contact);
+            VecAssert.Near(new Vec3(1.9, 2, 4.2), path.BallCenter);
+            VecAssert.Near(new Vec3(3.1, 2, 5.8), path.Approach);
+            VecAssert.Near(new Vec3(3.1, 2, 20), path.Clearance);
         }
 
         [Fact]
@@ -61,8 +61,8 @@ namespace MeasPoints.Tests
                 var (line, x, y, nx, ny) = expected[i];
                 MeasPoint p = project.Points[i];
                 Assert.Equal(("B" + (i + 1), PresetGenerator.LineLabel(line)), (p.Name, p.Feature));
-                Expect.Near(new Vec3(x, y, 7), p.Position);
-                Expect.Near(new Vec3(nx, ny, 0), p.Normal);
+                VecAssert.Near(new Vec3(x, y, 7), p.Position);
+                VecAssert.Near(new Vec3(nx, ny, 0), p.Normal);
             }
 
             // A face narrower than twice the edge offset throws and changes nothing.
@@ -74,7 +74,7 @@ namespace MeasPoints.Tests
             var plane = PresetGenerator.MirrorPlanePoints(new Vec3(4, 5, 10), new Vec3(0, 0, 1));
             Assert.All(plane, p => Assert.Equal(("Rovina Z", 1.0), (p.Feature, p.NZ)));
             Assert.Equal(new[] { "4 5", "-4 5", "-4 -5", "4 -5" }, plane.Select(p => p.X + " " + p.Y));
-            Expect.Near(new Vec3(0, 0, 10), PresetGenerator.Nominal(Top));
+            VecAssert.Near(new Vec3(0, 0, 10), PresetGenerator.Nominal(Top));
         }
 
         [Fact]
@@ -106,15 +106,15 @@ namespace MeasPoints.Tests
             foreach (var p in project.Points.Where(p => p.Feature == PresetGenerator.LineLabel(2)))
                 p.Position = new Vec3(16, p.Y, p.Z);
             Assert.True(project.UpdatePresetTopFromPoints());
-            Expect.Near(Top.Min, project.PresetTop.Min);
-            Expect.Near(new Vec3(16, 30, 10), project.PresetTop.Max);
+            VecAssert.Near(Top.Min, project.PresetTop.Min);
+            VecAssert.Near(new Vec3(16, 30, 10), project.PresetTop.Max);
             Assert.False(project.UpdatePresetTopFromPoints());
 
             project.RegeneratePresetLines(2, 1);
             Assert.Equal(12, project.Points.Count);
             Assert.Equal(plane, project.Points.Take(4));
-            Expect.Near(new Vec3(-13, -30, 9), project.Points[4].Position);
-            Expect.Near(new Vec3(16, -28, 9), project.Points[6].Position);
+            VecAssert.Near(new Vec3(-13, -30, 9), project.Points[4].Position);
+            VecAssert.Near(new Vec3(16, -28, 9), project.Points[6].Position);
 
             foreach (var p in project.Points) p.Collision = new CollisionResult(CollisionStatus.Ok, "OK");
             var changes = 0;
@@ -152,7 +152,7 @@ namespace MeasPoints.Tests
         }
     }
 
-    internal static class Expect
+    internal static class VecAssert
     {
         public static void Near(Vec3 expected, Vec3 actual) =>
             Assert.True((expected - actual).Length < 1e-9, "expected " + expected + ", got " + actual);

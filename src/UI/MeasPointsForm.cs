@@ -769,7 +769,7 @@ namespace MeasPoints.UI
             // Restores the button captions right away; the redraw is posted so it runs after the
             // pick service has finished ending the pick.
             UpdateModeUi();
-            BeginInvoke(new Action(UpdatePreview));
+            BeginInvoke(new Action(() => { if (!IsDisposed) UpdatePreview(); }));
         }
 
         private void RemoveSelected()
