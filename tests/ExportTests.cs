@@ -106,6 +106,11 @@ namespace MeasPoints.Tests
 
                 Assert.Equal(0, addIn.Get(() => TypeCombo(addIn).SelectedIndex));
                 Assert.Equal(0, addIn.Get(() => addIn.Points.Count));
+
+                // J2: a dialog opened anew loads the saved project of its type, Preset.
+                addIn.Dispose();
+                addIn.Open();
+                Assert.Equal(12, addIn.Get(() => addIn.Points.Count));
             }
         }
 

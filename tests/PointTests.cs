@@ -165,6 +165,18 @@ namespace MeasPoints.Tests
                 Assert.Equal(new[] { block }, p);
                 Assert.Equal("B1", block.Name);
 
+                // A click in the probe cell opens the probe menu instead of the combo; T1 is chosen there.
+                addIn.Do(() =>
+                {
+                    var cell = addIn.Grid.GetCellDisplayRectangle(addIn.Grid.Columns.Cast<DataGridViewColumn>().First(c => c.HeaderText == "Dotyk").Index, 0, false);
+                    typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(addIn.Grid, new object[] { new MouseEventArgs(MouseButtons.Left, 1, cell.X + 4, cell.Y + 4, 0) });
+                });
+                var strips = (System.Collections.IEnumerable)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                var menu = addIn.Get(() => strips.Cast<object>().Select(o => (o as WeakReference)?.Target ?? o).OfType<ContextMenuStrip>().Last(m => m.Visible));
+                addIn.Do(() => menu.Items.Cast<ToolStripItem>().First(i => i.Text == "T1").PerformClick());
+                Assert.Equal("T1", block.Probe.Name);
+
                 addIn.Press("Smazat všechny body", DialogResult.No);
                 Assert.Equal("Smazat všechny body (1)?", addIn.Messages.Last());
                 Assert.Single(p);
