@@ -29,11 +29,10 @@ namespace MeasPoints.Settings
         /// <summary>Lokální nastavení; chybějící nebo nečitelný soubor dá výchozí hodnoty. Nikdy nevyhodí výjimku.</summary>
         public static LocalSettings LoadLocal()
         {
-            // A corrupt file gives an empty path, which SharedFilePath turns into the default.
+            // A missing or corrupt file gives an empty path, which SharedFilePath turns into the default.
             try
             {
-                return File.Exists(LocalPath) ? Read<LocalSettings>(LocalPath)
-                                              : new LocalSettings { SharedSettingsPath = DefaultSharedPath };
+                return File.Exists(LocalPath) ? Read<LocalSettings>(LocalPath) : new LocalSettings();
             }
             catch (Exception ex)
             {

@@ -208,7 +208,7 @@ namespace CimatronStandIn
                 foreach (var plus in new[] { false, true })
                 {
                     string side = (plus ? "+" : "-") + "XYZ"[a];
-                    Faces.Add(new Face(this, Name + " " + side, plus ? top : min, plus ? eb : ec, plus ? ec : eb,
+                    Faces.Add(new Face(Name + " " + side, plus ? top : min, plus ? eb : ec, plus ? ec : eb,
                                        sideColors.TryGetValue(side, out int clr) ? clr : Color));
                 }
             }
@@ -233,13 +233,12 @@ namespace CimatronStandIn
     {
         public readonly double[] O, U, V, N;
 
-        public Face(Body body, string name, double[] o, double[] u, double[] v, int color)
+        public Face(string name, double[] o, double[] u, double[] v, int color)
         {
-            Body = body; Name = name; O = o; U = u; V = v; Color = color;
+            Name = name; O = o; U = u; V = v; Color = color;
             N = Vec.Unit(Vec.Cross(u, v));
         }
 
-        public Body Body { get; }
         public override object Geometry => this;
         public T_SurfaceSense Sense => T_SurfaceSense.SURF_RIGHT_START;
         public T_SurfaceType SurfaceType => T_SurfaceType.Plane;
