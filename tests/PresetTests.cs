@@ -1,7 +1,8 @@
 /*
  * J4, J5 (preset points), J7 and J12 (redraws): the top face gives the line points and starts the
  * Z-plane pick, preset points move only on a face with their normal, and UCS, type, approach, Z
- * clearance, transparency and probe-shape changes clear, ask, re-check or redraw.
+ * clearance, transparency and probe-shape changes clear, ask, re-check or redraw; Kontrola points
+ * keep their place on the part when the UCS changes.
  */
 using System.Linq;
 using System.Windows.Forms;
@@ -117,6 +118,19 @@ namespace MeasPoints.Tests
                 addIn.Do(() => addIn.Find<CheckBox>().Checked = true);
                 Assert.Equal("RedrawFrame: figures 2, sphere #32CD32 x2, cylinder #1E90FF x2, cylinder #FFA500 x2, cylinder #C0C0C0 x2, cone #C0C0C0 x2",
                     addIn.RedrawLines().Last());
+
+                // Kontrola points stay on the part: Top_1 (origin 0,0,40) → Zakladni (50,30,40, X along model Y) and back.
+                addIn.Press("Přidat body");
+                addIn.Click(80, 30, 45);
+                addIn.Do(() => addIn.App.Escape());
+                DialogUser.Near(80, 30, 5, addIn.Points[2].Position);
+                addIn.Choose(c => c.Items.Count == 2 && c.Items[1].ToString() == "Top_1", 0);
+                DialogUser.Near(0, 40, 0, addIn.Points[0].Position);
+                DialogUser.Near(0, -30, 5, addIn.Points[2].Position);
+                DialogUser.Near(0, -1, 0, addIn.Points[2].Normal);
+                addIn.Choose(c => c.Items.Count == 2 && c.Items[1].ToString() == "Top_1", 1);
+                DialogUser.Near(80, 30, 5, addIn.Points[2].Position);
+                DialogUser.Near(1, 0, 0, addIn.Points[2].Normal);
             }
         }
     }

@@ -34,8 +34,14 @@ namespace MeasPoints.Model
         public ProbePath GetPath(MeasPoint p) =>
             PathCalculator.Compute(p.Position, p.Normal, RadiusOf(p), ApproachDistance, ZClear);
 
+        /// <summary>Nový UCS; body zůstanou na dílu, jejich poloha a normála se přepočtou do něj.</summary>
         public void ChangeUcs(UcsFrame ucs)
         {
+            foreach (MeasPoint p in Points)
+            {
+                p.Position = ucs.ToLocalPoint(Ucs.ToModelPoint(p.Position));
+                p.Normal = ucs.ToLocalVector(Ucs.ToModelVector(p.Normal));
+            }
             Ucs = ucs;
         }
 
