@@ -40,7 +40,7 @@ namespace MeasPoints.Cimatron
 
             // Stale outputs under every candidate name are deleted first, so the later existence
             // checks see only this export.
-            foreach (var p in new[] { stpPath, stpPath + ".stp", basePath })
+            foreach (var p in new[] { stpPath, produced, basePath })
                 if (File.Exists(p)) File.Delete(p);
 
             _session.RunInContext(() =>

@@ -205,9 +205,10 @@ namespace MeasPoints.Cimatron
                     catch (Exception ex)
                     {
                         Log.Error("Kontrola dotyku bodu " + point.Name + " selhala", ex);
-                        // Only NormalDeviation is reset here. SurfaceDistance and OffSurface keep
-                        // their values from before this call if the failure happened before they
-                        // were written.
+                        // A failed check leaves no contact: the point counts as off surface.
+                        point.SurfaceDistance = double.NaN;
+                        point.OffSurface = true;
+                        offCount++;
                         point.NormalDeviation = double.NaN;
                     }
                 }
