@@ -50,19 +50,17 @@ namespace MeasPoints.Export
             // Groups points by probe name in the order each name first appears, keyed by the first
             // Probe object met with that name. Points A and C on T1 and B on T2, given as A, B, C,
             // give the groups T1: A, C and T2: B.
-            var groups = new List<System.Collections.Generic.KeyValuePair<Probe, System.Collections.Generic.List<MeasPoint>>>();
+            var groups = new List<KeyValuePair<Probe, List<MeasPoint>>>();
+            foreach (var p in data.Points)
             {
-                foreach (var p in data.Points)
-                {
-                    var probe = ProbeOf(data, p);
-                    // Matching is by Name only, so two Probe objects with the same name share a
-                    // group and only the first one reaches the header.
-                    var idx = groups.FindIndex(x => x.Key.Name == probe.Name);
-                    if (idx < 0)
-                        groups.Add(new System.Collections.Generic.KeyValuePair<Probe, System.Collections.Generic.List<MeasPoint>>(probe, new List<MeasPoint> { p }));
-                    else
-                        groups[idx].Value.Add(p);
-                }
+                var probe = ProbeOf(data, p);
+                // Matching is by Name only, so two Probe objects with the same name share a
+                // group and only the first one reaches the header.
+                var idx = groups.FindIndex(x => x.Key.Name == probe.Name);
+                if (idx < 0)
+                    groups.Add(new KeyValuePair<Probe, List<MeasPoint>>(probe, new List<MeasPoint> { p }));
+                else
+                    groups[idx].Value.Add(p);
             }
             // One header Probe entry per group, in group order.
             var probes = groups.ConvertAll(x => x.Key);
