@@ -6,7 +6,7 @@ using MeasPoints.Model;
 
 namespace MeasPoints.Cimatron
 {
-    /// <summary>Výstup <see cref="SnapService"/> – posunutý bod, vzdálenost posunu a úhlová odchylka normály.</summary>
+    /// <summary>Výstup <see cref="SurfaceService"/> – posunutý bod, vzdálenost posunu a úhlová odchylka normály.</summary>
     public sealed class SnapResult
     {
         public MeasPoint Point { get; set; }

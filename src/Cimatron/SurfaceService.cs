@@ -228,7 +228,7 @@ namespace MeasPoints.Cimatron
             try
             {
                 var surface = face.Geometry as IGeom3DSurface;
-                double[] nArr = ToDoubles(surface != null ? (object)surface.NormalFromPoint(m.X, m.Y, m.Z) : null);
+                double[] nArr = ToDoubles(surface != null ? surface.NormalFromPoint(m.X, m.Y, m.Z) : null);
                 if (nArr == null || nArr.Length < 3)
                 {
                     return double.NaN;
@@ -470,7 +470,7 @@ namespace MeasPoints.Cimatron
             try
             {
                 var geom = face.Geometry as IGeom3DSurface;
-                double[] nArr = ToDoubles(geom != null ? (object)geom.NormalFromPoint(point.X, point.Y, point.Z) : null);
+                double[] nArr = ToDoubles(geom != null ? geom.NormalFromPoint(point.X, point.Y, point.Z) : null);
                 if (nArr != null && nArr.Length >= 3)
                 {
                     Vec3 surfaceNormal = new Vec3(nArr[0], nArr[1], nArr[2]);
