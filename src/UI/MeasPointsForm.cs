@@ -15,6 +15,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using MeasPoints.Cimatron;
 using MeasPoints.Export;
@@ -49,13 +50,12 @@ namespace MeasPoints.UI
                 // The informational version attribute is preferred because it can carry a
                 // free-form text; if the assembly has none, the numeric assembly version is shown
                 // instead.
-                Type type = typeof(MeasPointsForm);
-                System.Reflection.Assembly assembly = type.Assembly;
-                System.Reflection.AssemblyInformationalVersionAttribute info =
-                    (System.Reflection.AssemblyInformationalVersionAttribute)
+                Assembly assembly = typeof(MeasPointsForm).Assembly;
+                AssemblyInformationalVersionAttribute info =
+                    (AssemblyInformationalVersionAttribute)
                         Attribute.GetCustomAttribute(
                             assembly,
-                            typeof(System.Reflection.AssemblyInformationalVersionAttribute));
+                            typeof(AssemblyInformationalVersionAttribute));
                 return info?.InformationalVersion ?? assembly.GetName().Version.ToString();
             }
         }
@@ -278,7 +278,7 @@ namespace MeasPoints.UI
                 if (e.ColumnIndex != _colProbe.Index || !(e.Value is string)) return;
                 MeasPoint point = _grid.Rows[e.RowIndex].DataBoundItem as MeasPoint;
                 string name = (string)e.Value;
-                e.Value = System.Linq.Enumerable.FirstOrDefault(_settings.Probes, p => p.Name == name) ?? point?.Probe;
+                e.Value = _settings.Probes.FirstOrDefault(p => p.Name == name) ?? point?.Probe;
                 e.ParsingApplied = true;
             };
             // The renumbering and the collision check are posted with BeginInvoke, so they run
@@ -287,8 +287,7 @@ namespace MeasPoints.UI
             _grid.CellValueChanged += delegate(object s, DataGridViewCellEventArgs e)
             {
                 if (e.RowIndex < 0 || e.ColumnIndex != _colProbe.Index) return;
-                object item = _grid.Rows[e.RowIndex].DataBoundItem;
-                MeasPoint mp = item as MeasPoint;
+                MeasPoint mp = _grid.Rows[e.RowIndex].DataBoundItem as MeasPoint;
                 if (mp != null) BeginInvoke(new Action(delegate { OnPointsProbeChanged(new[] { mp }); }));
             };
             // Returning true consumes the click. Only the visible Probe column (Measure type)
@@ -395,9 +394,9 @@ namespace MeasPoints.UI
             // The panel flows right to left, so the first button added, Close, ends up at the
             // right edge.
             pnlBottom.Controls.Add(btnClose);
-            Button btnSave = new Button { Text = "Export XML", Width = 100 };
-            btnSave.Click += delegate { ExportXml(); };
-            pnlBottom.Controls.Add(btnSave);
+            Button btnExport = new Button { Text = "Export XML", Width = 100 };
+            btnExport.Click += delegate { ExportXml(); };
+            pnlBottom.Controls.Add(btnExport);
             pnlBottom.Controls.Add(btnSettings);
 
             FlowLayoutPanel pnlMid = new FlowLayoutPanel
@@ -910,12 +909,11 @@ namespace MeasPoints.UI
             ContextMenuStrip menu = new ContextMenuStrip();
             foreach (Probe probe in _settings.Probes)
             {
-                Probe pr = probe;
-                ToolStripMenuItem mi = new ToolStripMenuItem(pr.Name)
+                ToolStripMenuItem mi = new ToolStripMenuItem(probe.Name)
                 {
-                    Checked = selected.All(p => p.Probe?.Name == pr.Name)
+                    Checked = selected.All(p => p.Probe?.Name == probe.Name)
                 };
-                mi.Click += delegate { AssignProbe(selected, pr); };
+                mi.Click += delegate { AssignProbe(selected, probe); };
                 menu.Items.Add(mi);
             }
             // Menu je lokální – po zavření se uvolní.
@@ -1243,7 +1241,7 @@ namespace MeasPoints.UI
                 if (_project.Selected == null) return;
                 foreach (DataGridViewRow row in _grid.Rows)
                 {
-                    if (row.DataBoundItem != (object)_project.Selected) continue;
+                    if (row.DataBoundItem != _project.Selected) continue;
                     row.Selected = true;
                     if (!row.Displayed) _grid.FirstDisplayedScrollingRowIndex = row.Index;
                     return;
